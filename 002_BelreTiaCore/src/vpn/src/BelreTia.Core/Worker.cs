@@ -1,0 +1,20 @@
+using System.Buffers.Binary;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace BelreTia.Core;
+
+/// <summary>The state of a location's tunnel.</summary>
+public enum LocationStatus { Off, Booting, Up, Stopping, Failed, Unknown }
+
+/// <summary>Per-user storage: tokens, device, kill switch and last location.</summary>
+public interface IUserVault
+{
+    ITokenStore Tokens(string userSid);
+    DeviceRecord? LoadDevice(string userSid);
+    void SaveDevice(string userSid, DeviceRecord device);
+    bool KillSwitch(string userSid);
+    void SetKillSwitch(string userSid, bool on);
+    string? LastLocation(string userSid);
+    void SetLastLocation(string userSid, string code);
+}
