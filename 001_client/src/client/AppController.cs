@@ -67,7 +67,7 @@ namespace BelreTia.Client
         public Task DisconnectAsync(CancellationToken ct = default) => SendAsync(new("disconnect"), ct);
         public Task RemoveDeviceAsync(CancellationToken ct = default) => SendAsync(new("remove_device"), ct);
         public Task SignOutAsync(CancellationToken ct = default) => SendAsync(new("signout"), ct);
-        public Task SetKillSwitchAsync(bool on, CancellationToken ct = default) => SendAsync(new PipeRequest("set_kill_switch", KillSwitch: on), ct);
+        public Task SetKillSwitchAsync(bool on, CancellationToken ct = default) => SendAsync(new PipeRequest("set_kill_switch", On: on), ct);
 
         private async Task SendAsync(PipeRequest req, CancellationToken ct)
         {

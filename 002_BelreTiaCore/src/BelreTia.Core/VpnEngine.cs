@@ -320,7 +320,7 @@ public sealed class VpnEngine
 
                     var plan = new TunnelPlan(
                         WireGuardConfig.RenderWindows(record, location, status.Dns, cfg.Endpoint),
-                        RelayEndpoint: host, RelayPort: port, Dns: status.Dns,
+                        EndpointHost: host, EndpointPort: port, Dns: status.Dns,
                         KillSwitch: _vault.KillSwitch(owner.UserSid));
 
                     await _tunnel.UpAsync(plan, ct);

@@ -4,9 +4,6 @@ using System.Text.Json.Serialization;
 
 namespace BelreTia.Core;
 
-/// <summary>The state of a location's tunnel.</summary>
-public enum LocationStatus { Off, Booting, Up, Stopping, Failed, Unknown }
-
 /// <summary>Per-user storage: tokens, device, kill switch and last location.</summary>
 public interface IUserVault
 {
