@@ -182,7 +182,7 @@ internal sealed class PipeServer
         while (!ct.IsCancellationRequested)
         {
             var pipe = NamedPipeServerStreamAcl.Create(
-                Protocol.PipeName, PipeDirection.InOut, MaxInstances,
+                Core.Pipe.Name, PipeDirection.InOut, MaxInstances,
                 PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous | PipeOptions.WriteThrough,
                 64 * 1024, 64 * 1024, Security());

@@ -68,7 +68,7 @@ internal static class SelfTest
                                            "up", serverPublic, "192.0.2.1", null, null);
             var plan = new TunnelPlan(
                 WireGuardConfig.RenderWindows(device, location, ["9.9.9.9"], "192.0.2.1:51820"),
-                "192.0.2.1", 51820, ["9.9.9.9"], KillSwitchWanted: true);
+                "192.0.2.1", 51820, ["9.9.9.9"], KillSwitch: true);
 
             await driver.UpAsync(plan, CancellationToken.None);
             Check("tunnel up", Native.ConvertInterfaceAliasToLuid("rennevel", out _) == 0);

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Runtime.InteropServices;
-using System.ServiceProcess;
 using BelreTia.Core;
 
 namespace BelreTia.Service;
