@@ -1,7 +1,7 @@
 using BelreTia.App;
 using BelreTia.Client;
 using BelreTia.Core;
-using BelreTia.Core.SignIn;
+using static BelreTia.Core.SignIn;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Media;
 using Windows.UI;
-using S = BelreTia.App.Strings;
 using StackPanel = Microsoft.UI.Xaml.Controls.StackPanel;
 using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
 
@@ -31,7 +30,8 @@ internal sealed class SignInScreen : Grid
 
         var card = new StackPanel { Spacing = 24 };
         var head = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center };
-        var lockup = Ui.Lockup(p, mark: 30, logotype: 19, gap: 12);
+        var lockup = Ui.Lockup(p, markSize: 30, wordSize: 19);
+        lockup.Spacing = 12;
         lockup.HorizontalAlignment = HorizontalAlignment.Center;
         head.Children.Add(lockup);
         var title = Screen.Heading(p, S.Get(signUp ? "SignUpTitle" : "SignInTitle"), 24);

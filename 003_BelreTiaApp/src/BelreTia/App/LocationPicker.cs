@@ -47,7 +47,7 @@ internal sealed class LocationPicker : Grid
         var top = new Grid();
         top.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
         top.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-        var title = Ui.Label(S.Get("ChooseLocation"), 24, p.Ink, 700, semantic: true);
+        var title = Ui.Label(S.Get("ChooseLocation"), 24, p.Ink, 700);
         title.VerticalAlignment = VerticalAlignment.Center;
         AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level1);
         top.Children.Add(title);
@@ -149,14 +149,14 @@ internal sealed class LocationPicker : Grid
 
         if (_list.Children.Count == 0 && q.Length > 0)
         {
-            _list.Children.Add(Ui.Label(S.Get("NoLocationsMatch"), 14, _p.Muted, semantic: true));
+            _list.Children.Add(Ui.Label(S.Get("NoLocationsMatch"), 14, _p.Muted));
         }
     }
 
     private void Section(string labelKey, List<VpnLocation> rows)
     {
         var box = new StackPanel { Spacing = 8 };
-        var label = Ui.Label(S.Get(labelKey).ToUpper(System.Globalization.CultureInfo.CurrentCulture), 12, _p.Muted, 600, semantic: true);
+        var label = Ui.Label(S.Get(labelKey).ToUpper(System.Globalization.CultureInfo.CurrentCulture), 12, _p.Muted, 600);
         label.CharacterSpacing = 40;
         label.Margin = new Thickness(4, 0, 4, 0);
         box.Children.Add(label);
@@ -182,7 +182,7 @@ internal sealed class LocationPicker : Grid
         grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
 
-        var flag = Ui.Flag(_p, l.Country, 32, 24);
+        var flag = Ui.Flag(_p, l.Country, 32, 24, 12);
         flag.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(flag);
 
@@ -193,13 +193,13 @@ internal sealed class LocationPicker : Grid
         Grid.SetColumn(text, 1);
         grid.Children.Add(text);
 
-        var ready = l.Status == LocationStatus.Online;
+        var ready = l.Status == LocationStatus.Up;
         FrameworkElement status;
         if (ready)
         {
             var stack = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 6 };
             stack.VerticalAlignment = VerticalAlignment.Center;
-            stack.Children.Add(Ui.Dot(Palette.Green));
+            stack.Children.Add(Ui.Dot(Palette.Green, 6));
             stack.Children.Add(Ui.Label(S.Get("Ready"), 12, _p.ChipText, 600));
             status = stack;
         }
@@ -225,7 +225,7 @@ internal sealed class LocationPicker : Grid
             current ? S.Get("LocationRowSelected", name, l.City, state) : S.Get("LocationRow", name, l.City, state), _p.Subtle);
         row.CornerRadius = new CornerRadius(12);
         row.Click += (_, _) => _pick(l.Code);
-        Motion.Pressable(row, 0.97f, enabled: false);
+        Motion.Pressable(row, 0.97f);
         return row;
     }
 

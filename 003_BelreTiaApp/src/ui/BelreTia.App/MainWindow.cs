@@ -11,7 +11,7 @@ using System.Runtime.InteropServices;
 using Windows.UI.ViewManagement;
 using BelreTia.Client;
 using BelreTia.Core;
-using BelreTia.Core.SignIn;
+using static BelreTia.Core.SignIn;
 
 namespace BelreTia.App;
 
@@ -285,11 +285,11 @@ internal sealed class MainWindow : Window
         bool instant = _instantNext;
         _instantNext = false;
         Motion.In into = instant ? Motion.In.None
-            : IsOverlay(screen) ? Motion.In.Forward
-            : IsOverlay(old) ? Motion.In.Back
-            : old is SignInScreen && screen is SignInScreen ? Motion.In.Back
-            : screen is OnboardingScreen ? Motion.In.Back
-            : Motion.In.Plain;
+            : IsOverlay(screen) ? Motion.In.FromRight
+            : IsOverlay(old) ? Motion.In.Fade
+            : old is SignInScreen && screen is SignInScreen ? Motion.In.Fade
+            : screen is OnboardingScreen ? Motion.In.Fade
+            : Motion.In.Rise;
         try
         {
             if (screen.Parent is Panel owner) owner.Children.Remove(screen);
