@@ -44,8 +44,8 @@ internal sealed class UserVault : IUserVault
         var path = FileOf(userSid, name);
         lock (_lock)
         {
-            if (value is null) File.Delete(path);
-            else Paths.WriteSystemOnlyFile(path, Encoding.UTF8.GetBytes(Json.Encode(value)));
+            if (value is not null) Paths.WriteSystemOnlyFile(path, Encoding.UTF8.GetBytes(Json.Encode(value)));
+            else if (File.Exists(path)) File.Delete(path);
         }
     }
 
