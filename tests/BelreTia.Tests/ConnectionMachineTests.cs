@@ -31,6 +31,7 @@ public class ConnectionMachineTests
         Assert.Equal((new S.WaitingReady("de"), Fx(new E.FetchStatus())), Flat(new S.Starting("de"), new V.StartReply("booting")));
         Assert.Equal((new S.Failed("de", new ConnectionProblem.Capacity()), Fx()), Flat(new S.Starting("de"), new V.StartReply("capacity")));
         Assert.Equal((new S.Failed("de", new ConnectionProblem.Unknown()), Fx()), Flat(new S.Starting("de"), new V.StartReply("teapot")));
+        Assert.Equal((new S.Failed("de", new ConnectionProblem.DeviceRemoved()), Fx()), Flat(new S.Starting("de"), new V.StartReply("device_removed")));
     }
 
     [Fact]

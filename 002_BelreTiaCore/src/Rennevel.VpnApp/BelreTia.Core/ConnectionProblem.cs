@@ -22,6 +22,6 @@ public abstract record ConnectionProblem
     public static ConnectionProblem FromRaw(string raw) => raw switch
     {
         "failed" => new Failed(), "capacity" => new Capacity(), "budget" => new Budget(),
-        _ => new Unknown(),
+        "device_removed" => new DeviceRemoved(), _ => new Unknown(),
     };
 }
