@@ -31,7 +31,7 @@ namespace BelreTia.Client
         public async Task RefreshAsync(CancellationToken ct = default)
         {
             if (Interlocked.Exchange(ref _polling, 1) == 1) return;
-            try { await SendAsync(new("status"), ct); }
+            try { await SendAsync(new(Pipe.Commands.Status), ct); }
             finally { Volatile.Write(ref _polling, 0); }
         }
 
@@ -50,12 +50,12 @@ namespace BelreTia.Client
             var code = SignIn.Code(url, pending);
             if (code == null) return false;
             _pending = null;
-            await SendAsync(new("signin", code, pending.Verifier), ct);
+            await SendAsync(new(Pipe.Commands.SignIn, code, pending.Verifier), ct);
             return true;
         }
 
         public Task SubmitTwoFactorAsync(string code, CancellationToken ct = default) =>
-            SendAsync(new("twofactor", Code: code.Trim()), ct);
+            SendAsync(new(Pipe.Commands.TwoFactor, Code: code.Trim()), ct);
 
         // The tray's clicks. Connect means "last time, or the place shown, or the first listed".
         public Task ToggleAsync(CancellationToken ct = default) =>
@@ -63,11 +63,11 @@ namespace BelreTia.Client
                 ? ConnectAsync(Last?.LastLocation ?? Display.Selected(Last ?? Empty)?.Code ?? "de", ct)
                 : DisconnectAsync(ct);
 
-        public Task ConnectAsync(string code, CancellationToken ct = default) => SendAsync(new("connect", Code: code), ct);
-        public Task DisconnectAsync(CancellationToken ct = default) => SendAsync(new("disconnect"), ct);
-        public Task RemoveDeviceAsync(CancellationToken ct = default) => SendAsync(new("remove_device"), ct);
-        public Task SignOutAsync(CancellationToken ct = default) => SendAsync(new("signout"), ct);
-        public Task SetKillSwitchAsync(bool on, CancellationToken ct = default) => SendAsync(new PipeRequest("set_kill_switch", On: on), ct);
+        public Task ConnectAsync(string code, CancellationToken ct = default) => SendAsync(new(Pipe.Commands.Connect, Code: code), ct);
+        public Task DisconnectAsync(CancellationToken ct = default) => SendAsync(new(Pipe.Commands.Disconnect), ct);
+        public Task RemoveDeviceAsync(CancellationToken ct = default) => SendAsync(new(Pipe.Commands.RemoveDevice), ct);
+        public Task SignOutAsync(CancellationToken ct = default) => SendAsync(new(Pipe.Commands.SignOut), ct);
+        public Task SetKillSwitchAsync(bool on, CancellationToken ct = default) => SendAsync(new PipeRequest(Pipe.Commands.SetKillSwitch, On: on), ct);
 
         private async Task SendAsync(PipeRequest req, CancellationToken ct)
         {

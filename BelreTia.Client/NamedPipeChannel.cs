@@ -21,7 +21,7 @@ namespace BelreTia.Client
             try
             {
                 using var pipe = new NamedPipeClientStream(
-                    ".", "belretia", PipeDirection.InOut, PipeOptions.Asynchronous);
+                    ".", Pipe.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
                 await pipe.ConnectAsync(timeout: 2_000, ct);
                 // A pipe created before the service runs would be here already. Naming is not trust.
                 if (OperatingSystem.IsWindows())

@@ -1,7 +1,3 @@
-using System.Buffers.Binary;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace BelreTia.Core;
 
 /// <summary>Per-user storage: tokens, device, kill switch and last location.</summary>

@@ -85,7 +85,7 @@ public sealed class VpnEngine
 
         switch (req.Cmd)
         {
-            case "status":
+            case Pipe.Commands.Status:
             {
                 if (api.IsSignedIn)
                 {
@@ -94,24 +94,24 @@ public sealed class VpnEngine
                 }
                 return Snapshot(caller);
             }
-            case "signin":
+            case Pipe.Commands.SignIn:
             {
-                if (req.Code is null || req.Verifier is null) return Snapshot(caller, error: "bad_request");
+                if (req.Code is null || req.Verifier is null) return Snapshot(caller, error: Pipe.Errors.BadRequest);
 
                 _notices.Remove(caller.LogonSid);
                 await SignInAsync(caller, () => api.ExchangeAsync(req.Code, req.Verifier, ct), ct);
                 return Snapshot(caller);
             }
-            case "twofactor":
+            case Pipe.Commands.TwoFactor:
             {
                 if (req.Code is null || !_challenges.TryGetValue(caller.UserSid, out var challenge))
-                    return Snapshot(caller, error: "bad_request");
+                    return Snapshot(caller, error: Pipe.Errors.BadRequest);
 
                 _notices.Remove(caller.LogonSid);
                 await SignInAsync(caller, () => api.TwoFactorAsync(challenge, req.Code, ct), ct);
                 return Snapshot(caller);
             }
-            case "signout":
+            case Pipe.Commands.SignOut:
             {
                 if (Ownership.MaySee(Owner, caller))
                 {
@@ -123,29 +123,29 @@ public sealed class VpnEngine
                 _challenges.Remove(caller.UserSid);
                 return Snapshot(caller);
             }
-            case "connect":
+            case Pipe.Commands.Connect:
             {
-                if (string.IsNullOrEmpty(req.Code)) return Snapshot(caller, error: "bad_request");
-                if (!Ownership.MayControl(Owner, State, caller)) return Snapshot(caller, error: "busy_other_session");
-                if (!api.IsSignedIn) return Snapshot(caller, error: "not_signed_in");
+                if (string.IsNullOrEmpty(req.Code)) return Snapshot(caller, error: Pipe.Errors.BadRequest);
+                if (!Ownership.MayControl(Owner, State, caller)) return Snapshot(caller, error: Pipe.Errors.BusyOtherSession);
+                if (!api.IsSignedIn) return Snapshot(caller, error: Pipe.Errors.NotSignedIn);
 
                 _notices.Remove(caller.LogonSid);
                 await ConnectAsync(caller, req.Code, ct);
                 return Snapshot(caller);
             }
-            case "disconnect":
+            case Pipe.Commands.Disconnect:
             {
                 if (Owner is not null && !Ownership.MayControl(Owner, State, caller))
-                    return Snapshot(caller, error: "busy_other_session");
+                    return Snapshot(caller, error: Pipe.Errors.BusyOtherSession);
 
                 _notices.Remove(caller.LogonSid);
                 await DispatchAsync(new ConnectionEvent.UserDisconnect(), ct);
                 Owner = null;
                 return Snapshot(caller);
             }
-            case "remove_device":
+            case Pipe.Commands.RemoveDevice:
             {
-                if (!Ownership.MayControl(Owner, State, caller)) return Snapshot(caller, error: "busy_other_session");
+                if (!Ownership.MayControl(Owner, State, caller)) return Snapshot(caller, error: Pipe.Errors.BusyOtherSession);
 
                 if (Ownership.MaySee(Owner, caller))
                 {
@@ -170,9 +170,9 @@ public sealed class VpnEngine
                 await FreshStatusAsync(caller.UserSid, force: true, ct);
                 return Snapshot(caller);
             }
-            case "set_kill_switch":
+            case Pipe.Commands.SetKillSwitch:
             {
-                if (req.On is not { } on) return Snapshot(caller, error: "bad_request");
+                if (req.On is not { } on) return Snapshot(caller, error: Pipe.Errors.BadRequest);
 
                 _vault.SetKillSwitch(caller.UserSid, on);
                 // Toggling the preference while connected must change the running block now, not only at the next connect.
@@ -182,7 +182,7 @@ public sealed class VpnEngine
                 return Snapshot(caller);
             }
             default:
-                return Snapshot(caller, error: "bad_request");
+                return Snapshot(caller, error: Pipe.Errors.BadRequest);
         }
     }
 
@@ -245,9 +245,9 @@ public sealed class VpnEngine
 
         try
         {
-            var status2 = await _apis.For(userSid).StatusAsync(ct);
-            _status[userSid] = (status2, _now());
-            return status2;
+            var status = await _apis.For(userSid).StatusAsync(ct);
+            _status[userSid] = (status, _now());
+            return status;
         }
         catch (ApiException e) when (e.Status == 401) // refresh could not save this: drop the tunnel rather than strand it
         {
@@ -363,7 +363,7 @@ public sealed class VpnEngine
 
             case ConnectionState.Connected:
             {
-                if ((now - _lastHealth).TotalSeconds >= 20)
+                if ((now - _lastHealth).TotalSeconds >= TunnelHealth.CheckIntervalSeconds)
                 {
                     _lastHealth = now;
                     long? last = null;
