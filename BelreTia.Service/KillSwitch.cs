@@ -76,22 +76,22 @@ internal sealed class KillSwitch : IDisposable
                     var recv = v6 ? FWPM_LAYER_ALE_AUTH_RECV_ACCEPT_V6 : FWPM_LAYER_ALE_AUTH_RECV_ACCEPT_V4;
                     foreach (var layer in new[] { connect, recv })
                     {
-                        bool connect1 = layer == connect;
+                        bool outbound = layer == connect;
 
                         // Loopback (127.0.0.0/8, ::1): local app/IPC, resolver and port-proxy binds.
-                        Add("permit loopback", 12, FWP_ACTION_PERMIT, [
+                        Add("permit loopback", WeightPermit, FWP_ACTION_PERMIT, [
                             Cond(FWPM_CONDITION_FLAGS, FWP_MATCH_FLAGS_ALL_SET, FWP_UINT32, FWP_CONDITION_FLAG_IS_LOOPBACK),
                         ]);
 
                         // Everything that rides the tunnel adapter — any destination.
-                        Add("permit tunnel", 12, FWP_ACTION_PERMIT, [
+                        Add("permit tunnel", WeightPermit, FWP_ACTION_PERMIT, [
                             CondPtr(FWPM_CONDITION_IP_LOCAL_INTERFACE, FWP_MATCH_EQUAL, FWP_UINT64, tun),
                         ]);
 
                         // The tunnel endpoint itself — udp only, on the endpoint's port.
                         if ((r.Endpoint.AddressFamily == AddressFamily.InterNetworkV6) == v6)
                         {
-                            Add("permit endpoint", 12, FWP_ACTION_PERMIT, [
+                            Add("permit endpoint", WeightPermit, FWP_ACTION_PERMIT, [
                                 RemoteAddress(mem, r.Endpoint),
                                 Cond(FWPM_CONDITION_IP_REMOTE_PORT, FWP_MATCH_EQUAL, FWP_UINT16, r.EndpointPort),
                                 Cond(FWPM_CONDITION_IP_PROTOCOL, FWP_MATCH_EQUAL, FWP_UINT8, IPPROTO_UDP),
@@ -103,8 +103,8 @@ internal sealed class KillSwitch : IDisposable
                             // DHCPv4 — lease renewals must survive, or the adapter drops off.
                             Add("permit dhcp", WeightPermit, FWP_ACTION_PERMIT, [
                                 Cond(FWPM_CONDITION_IP_PROTOCOL, FWP_MATCH_EQUAL, FWP_UINT8, IPPROTO_UDP),
-                                Cond(connect1 ? FWPM_CONDITION_IP_REMOTE_PORT : FWPM_CONDITION_IP_LOCAL_PORT,
-                                     FWP_MATCH_EQUAL, FWP_UINT16, connect1 ? 67u : 68u),
+                                Cond(outbound ? FWPM_CONDITION_IP_REMOTE_PORT : FWPM_CONDITION_IP_LOCAL_PORT,
+                                     FWP_MATCH_EQUAL, FWP_UINT16, outbound ? 67u : 68u),
                             ]);
                         }
                         else
@@ -113,15 +113,15 @@ internal sealed class KillSwitch : IDisposable
                             // keep its own address or refresh the default route.
                             Add("permit dhcpv6", WeightPermit, FWP_ACTION_PERMIT, [
                                 Cond(FWPM_CONDITION_IP_PROTOCOL, FWP_MATCH_EQUAL, FWP_UINT8, IPPROTO_UDP),
-                                Cond(connect1 ? FWPM_CONDITION_IP_REMOTE_PORT : FWPM_CONDITION_IP_LOCAL_PORT,
-                                     FWP_MATCH_EQUAL, FWP_UINT16, connect1 ? 547u : 546u),
+                                Cond(outbound ? FWPM_CONDITION_IP_REMOTE_PORT : FWPM_CONDITION_IP_LOCAL_PORT,
+                                     FWP_MATCH_EQUAL, FWP_UINT16, outbound ? 547u : 546u),
                             ]);
                             Add("permit icmpv6", WeightPermit, FWP_ACTION_PERMIT, [
                                 Cond(FWPM_CONDITION_IP_PROTOCOL, FWP_MATCH_EQUAL, FWP_UINT8, IPPROTO_ICMPV6),
                             ]);
                         }
 
-                        if (connect1)
+                        if (outbound)
                         {
                             // This service's own connections — HTTPS API and DNS — port-exact,
                             // outbound only, wherever the endpoint lives.

@@ -7,7 +7,7 @@ namespace BelreTia.Service;
 
 internal static class Paths
 {
-    private static readonly SecurityIdentifier System =
+    private static readonly SecurityIdentifier LocalSystem =
         new(WellKnownSidType.LocalSystemSid, null);
     private static readonly SecurityIdentifier Admins =
         new(WellKnownSidType.BuiltinAdministratorsSid, null);
@@ -16,10 +16,10 @@ internal static class Paths
 
     // State lives under ProgramData, in a root directory owned by SYSTEM
     // (or Administrators) and readable by nobody else.
-    public static string Root => global::System.IO.Path.Combine(
+    public static string Root => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "belreTia");
-    public static string Tunnel => EnsureSystemOnlyDirectory(global::System.IO.Path.Combine(SecureRoot(), "tunnel"));
-    public static string Users => EnsureSystemOnlyDirectory(global::System.IO.Path.Combine(SecureRoot(), "users"));
+    public static string Tunnel => EnsureSystemOnlyDirectory(Path.Combine(SecureRoot(), "tunnel"));
+    public static string Users => EnsureSystemOnlyDirectory(Path.Combine(SecureRoot(), "users"));
 
     /// <summary>
     /// Checked once per process: a reparse point or a directory owned by
@@ -44,7 +44,7 @@ internal static class Paths
             try
             {
                 var security = SystemOnly();
-                security.SetOwner(System);
+                security.SetOwner(LocalSystem);
                 info.SetAccessControl(security);
             }
             catch (InvalidOperationException)
@@ -63,17 +63,14 @@ internal static class Paths
     {
         if (info.Attributes.HasFlag(FileAttributes.ReparsePoint)) return false;
         var owner = info.GetAccessControl().GetOwner(typeof(SecurityIdentifier));
-        return owner == System || owner == Admins;
+        return owner == LocalSystem || owner == Admins;
     }
 
     private static DirectorySecurity SystemOnly()
     {
         var security = new DirectorySecurity();
         security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-        foreach (var sid in new[] {
-            new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
-            new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null)
-        })
+        foreach (var sid in new[] { LocalSystem, Admins })
             security.AddAccessRule(new FileSystemAccessRule(
                 sid, FileSystemRights.FullControl,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
@@ -100,7 +97,7 @@ internal static class Paths
     /// </summary>
     public static void WriteSystemOnlyFile(string path, byte[] bytes)
     {
-        EnsureSystemOnlyDirectory(global::System.IO.Path.GetDirectoryName(path)!);
+        EnsureSystemOnlyDirectory(Path.GetDirectoryName(path)!);
         var tmp = path + ".tmp";
         File.WriteAllBytes(tmp, bytes);
         File.Move(tmp, path, overwrite: true);

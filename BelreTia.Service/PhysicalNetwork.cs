@@ -117,7 +117,7 @@ internal sealed class PhysicalHttp : IHttpTransport, IDisposable
         {
             if (adapter.OperationalStatus != OperationalStatus.Up
                 || adapter.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel
-                || adapter.Name.Equals("rennevel", StringComparison.OrdinalIgnoreCase)
+                || adapter.Name.Equals(TunnelServiceDriver.TunnelName, StringComparison.OrdinalIgnoreCase)
                 || adapter.Description.Contains("WireGuard", StringComparison.OrdinalIgnoreCase))
                 continue;
 
@@ -173,7 +173,6 @@ internal sealed class PipeServer
 {
     private readonly VpnEngine _engine;
     private readonly Action<string> _log;
-    private const int MaxInstances = -1; // PIPE_UNLIMITED_INSTANCES
 
     public PipeServer(VpnEngine engine, Action<string> log) { _engine = engine; _log = log; }
 
@@ -182,7 +181,7 @@ internal sealed class PipeServer
         while (!ct.IsCancellationRequested)
         {
             var pipe = NamedPipeServerStreamAcl.Create(
-                Core.Pipe.Name, PipeDirection.InOut, MaxInstances,
+                Core.Pipe.Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous | PipeOptions.WriteThrough,
                 64 * 1024, 64 * 1024, Security());
@@ -259,12 +258,12 @@ internal sealed class PipeServer
 
     private static string? LogonSid(IntPtr token)
     {
-        Native.GetTokenInformation(token, 28 /* TokenLogonSid */, IntPtr.Zero, 0, out var length);
+        Native.GetTokenInformation(token, Native.TokenLogonSid, IntPtr.Zero, 0, out var length);
         if (length <= 0) return null;
         var buffer = Marshal.AllocHGlobal(length);
         try
         {
-            if (!Native.GetTokenInformation(token, 28, buffer, length, out _)) return null;
+            if (!Native.GetTokenInformation(token, Native.TokenLogonSid, buffer, length, out _)) return null;
             // TOKEN_GROUPS: a count, alignment padding, then one (sid, attributes) entry.
             if (Marshal.ReadInt32(buffer) < 1) return null;
             return new SecurityIdentifier(Marshal.ReadIntPtr(buffer, IntPtr.Size)).Value;

@@ -57,7 +57,7 @@ internal static class SelfTest
             Check("api reachable before (fills the address cache)", (await ApiStatus(http)) != null);
             Check("other program online before", Curl("https://1.1.1.1") == 0);
 
-            // A real WireGuard tunnel through the wireguard.dll tunnel.
+            // A real WireGuard tunnel through tunnel.dll.
             var keys = new TunnelDllKeys();
             var (clientPrivate, _) = keys.Generate();
             var (_, serverPublic) = keys.Generate();
@@ -71,7 +71,7 @@ internal static class SelfTest
                 "192.0.2.1", 51820, ["9.9.9.9"], KillSwitch: true);
 
             await driver.UpAsync(plan, CancellationToken.None);
-            Check("tunnel up", Native.ConvertInterfaceAliasToLuid("rennevel", out _) == 0);
+            Check("tunnel up", Native.ConvertInterfaceAliasToLuid(TunnelServiceDriver.TunnelName, out _) == 0);
             Check("kill switch on", kill.Enabled);
             Check("handshake read via wireguard.dll (none yet)",
                   (await driver.LastHandshakeUnixAsync(CancellationToken.None)) == null);
@@ -94,9 +94,9 @@ internal static class SelfTest
             try { await driver.DownAsync(CancellationToken.None); } catch (Exception ex) { Check("down", false, ex.Message); }
         }
 
-        Check("tunnel adapter gone", Native.ConvertInterfaceAliasToLuid("rennevel", out _) != 0);
+        Check("tunnel adapter gone", Native.ConvertInterfaceAliasToLuid(TunnelServiceDriver.TunnelName, out _) != 0);
         Check("tunnel service gone",
-              !System.ServiceProcess.ServiceController.GetServices().Any(s => s.ServiceName == "WireGuardTunnel$rennevel"));
+              !System.ServiceProcess.ServiceController.GetServices().Any(s => s.ServiceName == TunnelServiceDriver.ServiceName));
         Check("other program online after", Curl("https://1.1.1.1") == 0);
 
         // Leave nothing behind.
