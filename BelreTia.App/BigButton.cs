@@ -154,10 +154,10 @@ sealed class BigButton : Button
     /// disc while connected.</summary>
     void ApplyHover()
     {
-        Motion.Fade(_trackHover, _hovered && !_connected ? 1f : 0f, 150, 0);
+        Motion.Fade(_trackHover, _hovered && !_connected ? 1f : 0f, Motion.HoverMs, 0);
         // Lift the disc rather than a glow ring around it: no growing mass, no
         // layout, and it reads as a lever you could push in.
-        Motion.ScaleTo(_shadow, _hovered && _connected ? 1.05f : 1f, 150);
+        Motion.ScaleTo(_shadow, _hovered && _connected ? 1.05f : 1f, Motion.HoverMs);
     }
 
     /// <summary>Normal updates glide to the reported progress over one second;
@@ -293,8 +293,7 @@ sealed class BigButton : Button
             _iconKey = key;
             _iconHost.Children.Clear();
             _iconHost.Children.Add(Ui.Icon(
-                reconnecting ? "M21 12 A9 9 0 1 1 18 5.3 L21 8 M21 3 L21 8 L16 8"
-                             : "M12 3 L12 11 M6.3 6.8 A8 8 0 1 0 17.7 6.8",
+                reconnecting ? Ui.RefreshPath : Ui.PowerPath,
                 40, iconColour, 2, 24));
         }
         string label = connected ? S.Get("Disconnect") : reconnecting ? S.Get("Reconnecting") : S.Get("Connect");

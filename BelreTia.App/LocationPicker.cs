@@ -61,7 +61,7 @@ internal sealed class LocationPicker : Grid
         var searchBox = new Grid { Height = 44, ColumnSpacing = 10, Padding = new Thickness(12, 0, 4, 0) };
         searchBox.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         searchBox.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
-        var glass = Ui.Icon("M4 11 A7 7 0 1 0 18 11 A7 7 0 1 0 4 11 M20 20 L16.5 16.5", 18, p.Muted, 2);
+        var glass = Ui.Icon(Ui.SearchPath, 18, p.Muted, 2);
         glass.VerticalAlignment = VerticalAlignment.Center;
         searchBox.Children.Add(glass);
         PlainTextBox(_search, p);
@@ -214,7 +214,7 @@ internal sealed class LocationPicker : Grid
         var current = l.Code == _selected;
         if (current)
         {
-            var tick = Ui.Icon("M20 6 L9 17 L4 12", 18, _p.Ink, 2.6);
+            var tick = Ui.Icon(Ui.CheckPath, 18, _p.Ink, 2.6);
             tick.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(tick, 3);
             grid.Children.Add(tick);

@@ -19,10 +19,10 @@ namespace BelreTia.App;
 //
 // EVERY screen is a full-window element placed on one shared stage. Moving between screens
 // is decided in exactly one place, Show():
-//   - opening a full-window overlay (Settings / Picker) is Forward
+//   - opening a full-window overlay (Settings / Picker) is FromRight
 //   - leaving an overlay, switching between the sign-in screens and returning to
-//     onboarding is Back
-//   - everything else is Plain
+//     onboarding is Fade
+//   - everything else is Rise
 //   - a repaint after a theme change is None
 //
 // THEME. The palette follows the element's ActualTheme; a preference pinned in Prefs is
@@ -432,11 +432,11 @@ internal sealed class MainWindow : Window
             else
             {
                 // One copy of each of the two screens, told which mode it is in.
-                var signUp = _signUpMode
+                var screen = _signUpMode
                    ? _signUp ??= new SignInScreen(_palette, true, StartSignIn, () => { _signUpMode = false; Render(); })
                    : _signIn ??= new SignInScreen(_palette, false, StartSignIn, () => { _signUpMode = true; Render(); });
-                signUp.SetNote(_signInNote);
-                Show(signUp);
+                screen.SetNote(_signInNote);
+                Show(screen);
             }
             return;
         }

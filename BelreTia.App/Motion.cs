@@ -139,14 +139,14 @@ internal static class Motion
 
     static readonly ConditionalWeakTable<FrameworkElement, object> Centred = new();
 
-    internal static float dp(double actual, double set) =>
+    internal static float Extent(double actual, double set) =>
         (float)(actual > 0 ? actual : double.IsFinite(set) && set > 0 ? set : 0);
 
     /// <summary>Sets the centre point now, and again whenever the element is
     /// resized; the resize hook is attached once per element.</summary>
     static void Centre(FrameworkElement e, Visual v, bool leading = false)
     {
-        void f(Visual vis) => vis.CenterPoint = new Vector3(leading ? 0 : (float)dp(e.ActualWidth, e.Width) / 2, (float)dp(e.ActualHeight, e.Height) / 2, 0);
+        void f(Visual vis) => vis.CenterPoint = new Vector3(leading ? 0 : Extent(e.ActualWidth, e.Width) / 2, Extent(e.ActualHeight, e.Height) / 2, 0);
         f(v);
         if (Centred.TryGetValue(e, out _)) return;
         Centred.Add(e, leading);

@@ -77,7 +77,7 @@ internal sealed class SignInScreen : Grid
                 var row = new Grid { ColumnSpacing = 10 };
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                var mark = Ui.Icon("M20 6 L9 17 L4 12", 18, p.Ink, 2.4, 24);
+                var mark = Ui.Icon(Ui.CheckPath, 18, p.Ink, 2.4, 24);
                 mark.VerticalAlignment = VerticalAlignment.Top;
                 mark.Margin = new Thickness(0, 1, 0, 0);
                 row.Children.Add(mark);
@@ -140,7 +140,7 @@ internal sealed class SignInScreen : Grid
     public void PlayEntrance()
     {
         foreach (var e in _entrance) Motion.SetOpacity(e, 0);
-        Motion.WhenLoaded(this, () => Motion.Stagger(_entrance, 50, 420, 12));
+        Motion.WhenLoaded(this, () => Motion.Stagger(_entrance, 50, Motion.IntroMs, 12));
     }
 
     void Waiting(Provider? provider)

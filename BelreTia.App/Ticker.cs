@@ -36,7 +36,7 @@ internal sealed class Ticker : StackPanel
 	public void Set(string text, Color color)
 	{
 		text ??= "";
-		bool color_changed = _color != color;
+		bool colorChanged = _color != color;
 		_color = color;
 
 		if (text.Length != _text.Length)
@@ -62,7 +62,7 @@ internal sealed class Ticker : StackPanel
 		{
 			if (Children[i] is not TextBlock block)
 				continue;
-			if (color_changed)
+			if (colorChanged)
 				block.Foreground = Ui.B(color);
 			if (text[i] != _text[i])
 			{

@@ -59,7 +59,7 @@ internal sealed class Tray : IDisposable {
             FontSize = 26,
             Foreground = new SolidColorBrush(kind == "connected" ? Palette.Green : Microsoft.UI.Colors.Gray),
         };
-        _icon.ToolTipText = $"{S.Get(Display.ButtonLabel(_c.Last?.State ?? new BelreTia.Core.StateView("idle", null, null)))} · {S.Get("AppName")}";
+        _icon.ToolTipText = $"{S.Get(Display.ButtonLabel(_c.Last?.State ?? new StateView("idle")))} · {S.Get("AppName")}";
     }
 
     public void Dispose() => _icon.Dispose();
@@ -83,7 +83,7 @@ internal static class TrayGlyph {
             using var f = new InstalledFontCollection();
             var names = f.Families.Select(f => f.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var name in new[] { "Segoe Fluent Icons", "Segoe MDL2 Assets" })
-                if (names.Contains(name)) { Font = name; Text = "\uE7E8"; break; }
+                if (names.Contains(name)) { Font = name; Text = Ui.PowerGlyph; break; }
         } catch (Exception ex) { Program.LogCrash("tray-font", ex); }
     }
 }
