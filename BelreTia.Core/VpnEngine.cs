@@ -167,7 +167,8 @@ public sealed class VpnEngine
                     }
                     _vault.SaveDevice(caller.UserSid, null);
                 }
-                await FreshStatusAsync(caller.UserSid, force: true, ct);
+                try { await FreshStatusAsync(caller.UserSid, force: true, ct); }
+                catch (Exception ex) { Note(caller, Problem(ex)); }
                 return Snapshot(caller);
             }
             case Pipe.Commands.SetKillSwitch:

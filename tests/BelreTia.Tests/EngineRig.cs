@@ -14,6 +14,8 @@ sealed class EngineRig : IAsyncDisposable
     public RennevelApi Api { get; }
     public HttpClient Http { get; }
     public IHttpTransport Transport { get; }
+    /// <summary>Requests this answers true for fail as on a dropped network.</summary>
+    public Func<HttpRequestData, bool> Fails { get; set; } = _ => false;
     public MemoryVault Vault { get; } = new();
     public FakeTunnel Tunnel { get; } = new();
     public DateTimeOffset Now { get; set; } = DateTimeOffset.UnixEpoch.AddYears(56);
@@ -23,7 +25,7 @@ sealed class EngineRig : IAsyncDisposable
     {
         Api = api;
         Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(api.App.Urls.First()) };
-        Transport = new PlainHttp(Http);
+        Transport = new PlainHttp(Http, r => Fails(r));
         Engine = new VpnEngine(new Apis(Transport, Vault), Vault, Tunnel, new Keys(), () => Now, "test-pc");
     }
 
@@ -66,10 +68,11 @@ sealed class EngineRig : IAsyncDisposable
         await Api.App.DisposeAsync();
     }
 
-    sealed class PlainHttp(HttpClient http) : IHttpTransport
+    sealed class PlainHttp(HttpClient http, Func<HttpRequestData, bool> fails) : IHttpTransport
     {
         public async Task<HttpResponseData> SendAsync(HttpRequestData request, CancellationToken ct = default)
         {
+            if (fails(request)) throw new HttpRequestException("network down");
             using var msg = new HttpRequestMessage(new HttpMethod(request.Method), request.Path);
             foreach (var (name, value) in request.Headers) msg.Headers.TryAddWithoutValidation(name, value);
             if (request.Body != null) msg.Content = new StringContent(request.Body, Encoding.UTF8, "application/json");

@@ -134,6 +134,9 @@ public class VpnEngineTests
         Assert.Null(rig.Vault.LoadDevice(EngineRig.Alice.UserSid!));
         Assert.Empty(r.Status.Devices);
         Assert.Equal(1, rig.Tunnel.Downs);
+
+        rig.Fails = request => request.Path.EndsWith("/status");
+        Assert.Equal("network", (await rig.SendAsync(new("remove_device"))).Notice?.Code);
     }
 
     [Fact]
