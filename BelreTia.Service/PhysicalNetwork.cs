@@ -186,7 +186,8 @@ internal sealed class PipeServer
                 PipeOptions.Asynchronous | PipeOptions.WriteThrough,
                 64 * 1024, 64 * 1024, Security());
 
-            await pipe.WaitForConnectionAsync(ct);
+            try { await pipe.WaitForConnectionAsync(ct); }
+            catch { await pipe.DisposeAsync(); throw; } // a cancelled wait leaves its instance open
             _ = Task.Run(() => ServeAsync(pipe, ct)); // served in the background while the next instance waits
         }
     }

@@ -25,11 +25,11 @@ internal sealed class UserVault : IUserVault
 
     public bool KillSwitch(string userSid) => PrefsOf(userSid).KillSwitch;
 
-    public void SetKillSwitch(string userSid, bool on) => Write(userSid, "prefs.json", PrefsOf(userSid) with { KillSwitch = on });
+    public void SetKillSwitch(string userSid, bool on) { lock (_lock) Write(userSid, "prefs.json", PrefsOf(userSid) with { KillSwitch = on }); }
 
     public string? LastLocation(string userSid) => PrefsOf(userSid).LastLocation;
 
-    public void SetLastLocation(string userSid, string code) => Write(userSid, "prefs.json", PrefsOf(userSid) with { LastLocation = code });
+    public void SetLastLocation(string userSid, string code) { lock (_lock) Write(userSid, "prefs.json", PrefsOf(userSid) with { LastLocation = code }); }
 
     private Prefs PrefsOf(string userSid) => Read<Prefs>(userSid, "prefs.json") ?? new Prefs();
 
