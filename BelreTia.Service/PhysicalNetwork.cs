@@ -187,7 +187,7 @@ internal sealed class PipeServer
                 64 * 1024, 64 * 1024, Security());
 
             try { await pipe.WaitForConnectionAsync(ct); }
-            catch { await pipe.DisposeAsync(); throw; } // a cancelled wait leaves its instance open
+            catch { await pipe.DisposeAsync(); throw; } // else a cancelled wait would leave its instance open
             _ = Task.Run(() => ServeAsync(pipe, ct)); // served in the background while the next instance waits
         }
     }
